@@ -136,12 +136,10 @@ namespace TransparentLayerApp
 
             if (license.Plan == "trial")
             {
-                DateTime? exp = license.GetExpireAt();
-                if (exp != null) { lblCurrentPlan.Text = "当前：试用版 · 剩余 " + license.GetTrialRemainDays() + " 天"; return; }
+                if (license.GetExpireAt() != null) { lblCurrentPlan.Text = "当前：试用版 · 剩余 " + license.GetTrialRemainDays() + " 天"; return; }
             }
 
-            DateTime? expAt = license.GetExpireAt();
-            if (expAt != null) { lblCurrentPlan.Text = "当前：专业版 · 有效期至 " + license.GetExpireAt().Value.ToString("yyyy-MM-dd"); return; }
+            if (license.GetExpireAt() != null) { lblCurrentPlan.Text = "当前：专业版 · 有效期至 " + license.GetExpireAt().Value.ToString("yyyy-MM-dd"); return; }
 
             lblCurrentPlan.Text = "当前：未开通订阅";
         }
