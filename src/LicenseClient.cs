@@ -48,21 +48,17 @@ namespace TransparentLayerApp
 
         public bool Register(string user, string pass, out string message)
         {
-            return SignIn("api/register", user, pass, out message);
+            return Exchange("api/register", new Dictionary<string, object> { { "username", user }, { "password", pass } }, out message);
         }
 
         public bool Login(string user, string pass, out string message)
         {
-            return SignIn("api/login", user, pass, out message);
+            return Exchange("api/login", new Dictionary<string, object> { { "username", user }, { "password", pass } }, out message);
         }
 
         public bool ActivateLicense(string key, out string message)
         {
-            Dictionary<string, object> answer;
-            if (!Post("api/redeem", new Dictionary<string, object> { { "token", token }, { "key", key } }, out answer, out message)) return false;
-            Apply(answer);
-            Save();
-            return true;
+            return Exchange("api/redeem", new Dictionary<string, object> { { "token", token }, { "key", key } }, out message);
         }
 
         public DateTime? GetExpireAt()
@@ -107,10 +103,13 @@ namespace TransparentLayerApp
             return true;
         }
 
-        private bool SignIn(string path, string user, string pass, out string message)
+        /// <summary>
+        /// Posts a request whose answer carries the session (sign-in, redemption) and keeps it.
+        /// </summary>
+        private bool Exchange(string path, Dictionary<string, object> body, out string message)
         {
             Dictionary<string, object> answer;
-            if (!Post(path, new Dictionary<string, object> { { "username", user }, { "password", pass } }, out answer, out message)) return false;
+            if (!Post(path, body, out answer, out message)) return false;
             Apply(answer);
             Save();
             return true;
